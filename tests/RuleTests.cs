@@ -70,8 +70,9 @@ namespace TorbeRel.Tests
                     f.Press("btnOk");
                 });
 
-                Assert.Equal(size.Value, PluginSettings.Load().FixedPileSize);
-                Assert.Equal(4, PluginSettings.Load().BaseTextHeight);
+                var saved = PluginSettings.Load();
+                Assert.Equal(size.Value, saved.FixedPileSize);
+                Assert.Equal(4, saved.BaseTextHeight);
             }
         }
 
