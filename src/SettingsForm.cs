@@ -1123,6 +1123,12 @@ namespace TorbeRel
             }
             catch (Exception ex)
             {
+                // The previous file's piles would otherwise stay listed under the new path.
+                RawPoints = new List<SdrPoint>();
+                Clusters = new List<PileCluster>();
+                ErrorCount = 0;
+                UpdateTreeView();
+
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 if (doc != null)
                 {
