@@ -48,25 +48,21 @@ namespace TorbeRel.Tests
         public void J2_BrowseImportsSdrFile()
         {
             string locked = Session.WriteFile("locked.sdr", Data.Sdr("9", 1, 1, 0));
-            Session run;
-            // Held open with no sharing, so the dialog cannot read it.
-            using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None))
+
+            var run = Session.Run(null, (s, f) =>
             {
-                run = Session.Run(null, (s, f) =>
-                {
-                    f.Press("btnBrowse");
-                    TreeNodeCollection piles = Piles(f);
-                    Assert.Equal(6, piles.Count);
-                    Assert.Equal($"Свая №1 (X:{100.0:0.0}, Y:{10.1:0.0}) [2 т.]", piles[0].Text);
-                    Assert.Equal(new[] { $"Т.1 (Z:{1.5:0.00})", $"Т.2 (Z:{1.6:0.00})" }, piles[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
-                    Assert.Equal(new[] { true, true, true, true, true, false }, piles.Cast<TreeNode>().Select(n => n.Checked));
-                    // A file that cannot be read leaves none of the earlier file's piles behind.
-                    s.FileAnswer = locked;
-                    f.Press("btnBrowse");
-                    Assert.Empty(piles);
-                    f.Press("btnOk");
-                }, Data.SixPiles());
-            }
+                f.Press("btnBrowse");
+                TreeNodeCollection piles = Piles(f);
+                Assert.Equal(6, piles.Count);
+                Assert.Equal($"Свая №1 (X:{100.0:0.0}, Y:{10.1:0.0}) [2 т.]", piles[0].Text);
+                Assert.Equal(new[] { $"Т.1 (Z:{1.5:0.00})", $"Т.2 (Z:{1.6:0.00})" }, piles[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(new[] { true, true, true, true, true, false }, piles.Cast<TreeNode>().Select(n => n.Checked));
+                // A file held open with no sharing cannot be read; none of the earlier file's piles stay.
+                s.FileAnswer = locked;
+                using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None)) f.Press("btnBrowse");
+                Assert.Empty(piles);
+                f.Press("btnOk");
+            }, Data.SixPiles());
 
             Assert.Contains("[ПланФактГео] SDR успешно импортирован. Точек: 7, свай: 6 (из них одиночных: 5).", run.Output);
             Assert.Contains("[ПланФактГео] Ошибка импорта SDR: ", run.Output);
