@@ -19,7 +19,7 @@ namespace TorbeRel
     public static class GeometryCore
     {
         /// <summary>
-        /// 2.12: Standard rounding to 5 cm (0.05 m).
+        /// Standard rounding to 5 cm (0.05 m).
         /// </summary>
         public static double RoundTo50(double val)
         {
@@ -27,7 +27,7 @@ namespace TorbeRel
         }
 
         /// <summary>
-        /// 2.17: Cluster points within a certain radius (e.g., 0.5 m).
+        /// Cluster points within a certain radius (e.g., 0.5 m).
         /// </summary>
         public static List<PileCluster> ClusterPoints(List<SdrPoint> rawPoints, double maxDist)
         {
