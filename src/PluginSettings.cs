@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 
@@ -29,9 +28,7 @@ namespace TorbeRel
         public int SurveySourceType { get; set; } = 0;
         public bool DrawSurveyPoints { get; set; } = true;
 
-        public double? FixedPileSize { get => _FixedPileSize; set => _FixedPileSize = value; }
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private double? _FixedPileSize = null;
+        public double? FixedPileSize { get; set; } = null;
 
         public string LayerPoints { get; set; } = "Новые точки";
         public string LayerPiles { get; set; } = "Новые сваи";
