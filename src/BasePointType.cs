@@ -1,13 +1,10 @@
 namespace TorbeRel;
 
 /// <summary>
-/// Тип опорного объекта.
+/// Kinds of reference objects in planned-versus-actual survey checks.
 /// </summary>
 public enum BasePointType
 {
-    /// <summary>
-    /// Kinds of reference objects in planned-versus-actual survey checks.
-    /// </summary>
     Block,
     Point,
     Polyline,
