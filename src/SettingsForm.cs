@@ -67,10 +67,10 @@ namespace TorbeRel
 
         private GroupBox gbArrows = null!;
         private Label lblArrLen = null!;
-        private TextBox txtArrowLenMult = null!;
+        private TextBox txtArrowLengthMm = null!;
         private Label lblArrLenTip = null!;
         private Label lblArrHead = null!;
-        private TextBox txtArrowHeadMult = null!;
+        private TextBox txtArrowHeadMm = null!;
         private Label lblArrHeadTip = null!;
         private Label lblArrAng = null!;
         private TextBox txtArrowAngle = null!;
@@ -175,8 +175,8 @@ namespace TorbeRel
             txtLayerDeviations.Text = Settings.LayerDeviations;
             txtLayerProjectPoints.Text = Settings.LayerProjectPoints;
 
-            txtArrowLenMult.Text = Settings.ArrowLengthMm.ToString("0.0");
-            txtArrowHeadMult.Text = Settings.ArrowHeadMm.ToString("0.0");
+            txtArrowLengthMm.Text = Settings.ArrowLengthMm.ToString("0.0");
+            txtArrowHeadMm.Text = Settings.ArrowHeadMm.ToString("0.0");
             txtArrowAngle.Text = Math.Round(Settings.ArrowAngleRad * 180.0 / Math.PI, 1).ToString();
 
             txtLicenseKey.Text = Settings.LicenseKey;
@@ -257,10 +257,10 @@ namespace TorbeRel
 
             this.gbArrows = new GroupBox();
             this.lblArrLen = new Label();
-            this.txtArrowLenMult = new TextBox();
+            this.txtArrowLengthMm = new TextBox();
             this.lblArrLenTip = new Label();
             this.lblArrHead = new Label();
-            this.txtArrowHeadMult = new TextBox();
+            this.txtArrowHeadMm = new TextBox();
             this.lblArrHeadTip = new Label();
             this.lblArrAng = new Label();
             this.txtArrowAngle = new TextBox();
@@ -594,10 +594,10 @@ namespace TorbeRel
 
             // gbArrows
             this.gbArrows.Controls.Add(this.lblArrLen);
-            this.gbArrows.Controls.Add(this.txtArrowLenMult);
+            this.gbArrows.Controls.Add(this.txtArrowLengthMm);
             this.gbArrows.Controls.Add(this.lblArrLenTip);
             this.gbArrows.Controls.Add(this.lblArrHead);
-            this.gbArrows.Controls.Add(this.txtArrowHeadMult);
+            this.gbArrows.Controls.Add(this.txtArrowHeadMm);
             this.gbArrows.Controls.Add(this.lblArrHeadTip);
             this.gbArrows.Controls.Add(this.lblArrAng);
             this.gbArrows.Controls.Add(this.txtArrowAngle);
@@ -612,9 +612,9 @@ namespace TorbeRel
             this.lblArrLen.Left = 15;
             this.lblArrLen.Top = 25;
             this.lblArrLen.Width = 150;
-            this.txtArrowLenMult.Left = 170;
-            this.txtArrowLenMult.Top = 22;
-            this.txtArrowLenMult.Width = 80;
+            this.txtArrowLengthMm.Left = 170;
+            this.txtArrowLengthMm.Top = 22;
+            this.txtArrowLengthMm.Width = 80;
             this.lblArrLenTip.Text = "(на листе, по умолчанию: 6.0)";
             this.lblArrLenTip.ForeColor = Color.Gray;
             this.lblArrLenTip.Left = 260;
@@ -625,9 +625,9 @@ namespace TorbeRel
             this.lblArrHead.Left = 15;
             this.lblArrHead.Top = 55;
             this.lblArrHead.Width = 150;
-            this.txtArrowHeadMult.Left = 170;
-            this.txtArrowHeadMult.Top = 52;
-            this.txtArrowHeadMult.Width = 80;
+            this.txtArrowHeadMm.Left = 170;
+            this.txtArrowHeadMm.Top = 52;
+            this.txtArrowHeadMm.Width = 80;
             this.lblArrHeadTip.Text = "(на листе, по умолчанию: 2.0)";
             this.lblArrHeadTip.ForeColor = Color.Gray;
             this.lblArrHeadTip.Left = 260;
@@ -1303,16 +1303,16 @@ namespace TorbeRel
             Settings.LayerDeviations = txtLayerDeviations.Text.Trim();
             Settings.LayerProjectPoints = txtLayerProjectPoints.Text.Trim();
 
-            double lenMult;
-            if (double.TryParse(txtArrowLenMult.Text.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out lenMult))
+            double lengthMm;
+            if (double.TryParse(txtArrowLengthMm.Text.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out lengthMm))
             {
-                Settings.ArrowLengthMm = lenMult;
+                Settings.ArrowLengthMm = lengthMm;
             }
 
-            double headMult;
-            if (double.TryParse(txtArrowHeadMult.Text.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out headMult))
+            double headMm;
+            if (double.TryParse(txtArrowHeadMm.Text.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out headMm))
             {
-                Settings.ArrowHeadMm = headMult;
+                Settings.ArrowHeadMm = headMm;
             }
 
             double angDeg;

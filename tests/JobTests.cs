@@ -162,7 +162,7 @@ namespace TorbeRel.Tests
                 f.Get<ComboBox>("cmbSdrContent").SelectedIndex = 2;
                 f.Get<CheckBox>("cbHeightDeviations").Checked = true;
                 f.Get<TextBox>("txtLayerPiles").Text = "  Сваи факт ";
-                f.Get<TextBox>("txtArrowLenMult").Text = "7.5";
+                f.Get<TextBox>("txtArrowLengthMm").Text = "7.5";
                 f.Get<TextBox>("txtArrowAngle").Text = "90";
                 Piles(f)[0].Nodes[1].Checked = false;
                 Piles(f)[2].Checked = false;
